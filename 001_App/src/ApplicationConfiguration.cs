@@ -4,6 +4,8 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
     }
 }

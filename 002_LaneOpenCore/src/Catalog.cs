@@ -23,7 +23,7 @@ public sealed record Service(
 public static class Catalog
 {
     /// <summary>The wired set: every domain of the enabled services, each listed once.</summary>
-    public static IReadOnlyList<string> Domains(IEnumerable<Service> services, IReadOnlySet<string> enabled) =>
+    public static IReadOnlyList<string> Domains(IEnumerable<Service> services, ISet<string> enabled) =>
         services.Where(s => enabled.Contains(s.Id)).SelectMany(s => s.Domains).Distinct().ToList();
 
     /// <summary>Services compiled into the app: the seed catalog, and the fallback when every signed feed is unreachable

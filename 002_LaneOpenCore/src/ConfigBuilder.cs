@@ -78,3 +78,9 @@ public sealed record ControlRequest(
     [property: JsonPropertyName("cmd")] string Command,
     [property: JsonPropertyName("domains")] IReadOnlyList<string>? Domains = null,
     [property: JsonPropertyName("node")] Node? Node = null);
+
+/// <summary>The tunnel's answer: <c>open</c>, <c>opening</c>, <c>closed</c> or <c>failed</c>, why, and since when open.</summary>
+public sealed record ControlResponse(
+    [property: JsonPropertyName("state")] string State,
+    [property: JsonPropertyName("error")] string? Error = null,
+    [property: JsonPropertyName("since")] DateTimeOffset? Since = null);

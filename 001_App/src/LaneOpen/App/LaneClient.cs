@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Text.Json;
 using LaneOpen.Core;
 
@@ -13,12 +14,12 @@ public static class LaneClient
         using var cts = new CancellationTokenSource(timeout ?? TimeSpan.FromSeconds(45));
         try
         {
-            await using var pipe = new NamedPipeClientStream(
+            using var pipe = new NamedPipeClientStream(
                 ".", "laneopen-control", PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(3000, cts.Token);
 
-            await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
-            using var reader = new StreamReader(pipe, leaveOpen: true);
+            using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
+            using var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 1024, leaveOpen: true);
 
             await writer.WriteLineAsync(LaneControl.Serialize(request).AsMemory(), cts.Token);
             var line = await reader.ReadLineAsync(cts.Token);

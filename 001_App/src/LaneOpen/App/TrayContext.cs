@@ -137,7 +137,7 @@ internal sealed class TrayContext : ApplicationContext
         }
         catch (AccountException ex)
         {
-            if (ex.Kind == AccountFailureKind.Unauthorized)
+            if (ex.Kind == AccountFailureKind.NotSignedIn)
             {
                 _tokens.Clear();
                 _signedIn = null;
