@@ -9,19 +9,17 @@ namespace LaneOpen.Tests;
 
 public class AppTests
 {
-    static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+    internal static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
     /// <summary>Runs the app as a user would, under Mono, with a home folder of its own unless one is given.</summary>
-    internal static (int code, string output) RunApp(string args, string? home = null, string? api = null, bool display = false)
+    internal static (int code, string output) RunApp(string args, string? home = null, bool display = false)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "LaneOpen.App.exe");
         var start = new ProcessStartInfo(display ? "xvfb-run" : "mono", (display ? "-a mono " : "") + $"\"{exe}\" {args}")
         {
             UseShellExecute = false, RedirectStandardOutput = true,
         };
-        start.EnvironmentVariables["HOME"] = home ?? TempFolder();
-        start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-        if (api is not null) start.EnvironmentVariables["LANEOPEN_API"] = api;
+        start.EnvironmentVariables["HOME"] = start.EnvironmentVariables["XDG_CONFIG_HOME"] = home ?? TempFolder();
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
