@@ -96,7 +96,8 @@ public class StandInTests(StandIns standIns) : IClassFixture<StandIns>
         var rule = JsonDocument.Parse(File.ReadAllText(standIns.Config)).RootElement.GetProperty("dns").GetProperty("rules")[0];
         Assert.Equal(Catalog.Bundled[0].Domains, rule.GetProperty("domain_suffix").EnumerateArray().Select(d => d.GetString()!));
         Assert.Equal("open", Answer(AppTests.RunApp("--cli status", home))?.State);
-        Assert.Equal((0, "closed"), AppTests.RunApp("--cli stop", home) is var stop ? (stop.code, Answer(stop)?.State) : default);
+        var stop = AppTests.RunApp("--cli stop", home);
+        Assert.Equal((0, "closed"), (stop.code, Answer(stop)?.State));
         Assert.False(File.Exists(standIns.Config));
 
         await account.SignOutAsync(token);
