@@ -65,11 +65,14 @@ internal sealed class TrayContext : ApplicationContext
     async Task RefreshAsync()
     {
         if (_busy) return;
-        var before = _status.State;
-        _status = await LaneClient.SendAsync(new ControlRequest("status"),
+        var before = _status;
+        var status = await LaneClient.SendAsync(new ControlRequest("status"),
             TimeSpan.FromSeconds(4));
+        // A toggle that set the status while this answer was on its way is newer.
+        if (_busy || !ReferenceEquals(_status, before)) return;
+        _status = status;
         // Health is only meaningful through the tunnel; drop it when it closes.
-        if (_status.State != before)
+        if (_status.State != before.State)
         {
             if (IsOpen) _ = CheckHealthAsync(); else _health.Clear();
         }
