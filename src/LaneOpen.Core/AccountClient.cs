@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace LaneOpen.Core;
 
@@ -179,19 +180,19 @@ public sealed class AccountClient
     // --- Wire bodies --------------------------------------------------------------------------------------
 
     private sealed record ErrorBody(
-        [property: System.Text.Json.Serialization.JsonPropertyName("reason")] string? Reason,
-        [property: System.Text.Json.Serialization.JsonPropertyName("retryAfter")] int? RetryAfter,
-        [property: System.Text.Json.Serialization.JsonPropertyName("devices")] List<DeviceBody>? Devices);
+        [property: JsonPropertyName("reason")] string? Reason,
+        [property: JsonPropertyName("retryAfter")] int? RetryAfter,
+        [property: JsonPropertyName("devices")] List<DeviceBody>? Devices);
 
-    private sealed record DeviceBody([property: System.Text.Json.Serialization.JsonPropertyName("name")] string? Name);
+    private sealed record DeviceBody([property: JsonPropertyName("name")] string? Name);
 
-    private sealed record VerifyBody([property: System.Text.Json.Serialization.JsonPropertyName("token")] string? Token);
+    private sealed record VerifyBody([property: JsonPropertyName("token")] string? Token);
 
     private sealed record LaneBody(
-        [property: System.Text.Json.Serialization.JsonPropertyName("node")] Node? Node,
-        [property: System.Text.Json.Serialization.JsonPropertyName("access")] AccessBody? Access);
+        [property: JsonPropertyName("node")] Node? Node,
+        [property: JsonPropertyName("access")] AccessBody? Access);
 
     private sealed record AccessBody(
-        [property: System.Text.Json.Serialization.JsonPropertyName("reason")] string? Reason,
-        [property: System.Text.Json.Serialization.JsonPropertyName("until")] DateTimeOffset? Until);
+        [property: JsonPropertyName("reason")] string? Reason,
+        [property: JsonPropertyName("until")] DateTimeOffset? Until);
 }
