@@ -31,19 +31,19 @@ public static class ConfigBuilder
                     new JsonObject { ["type"] = "fakeip", ["tag"] = "fake", ["inet4_range"] = "198.18.0.0/15" },
                     new JsonObject { ["type"] = "local", ["tag"] = "local" },
                     new JsonObject { ["type"] = "https", ["tag"] = "bootstrap", ["server"] = "1.1.1.1" }),
-                ["rules"] = new JsonArray((JsonNode?)new JsonObject
+                ["rules"] = new JsonArray(new JsonObject
                 {
                     ["domain_suffix"] = names,
-                    ["query_type"] = new JsonArray((JsonNode?)"A"),
+                    ["query_type"] = new JsonArray("A"),
                     ["action"] = "route", ["server"] = "fake",
                 }),
                 ["final"] = "local", ["strategy"] = "ipv4_only",
             },
-            ["inbounds"] = new JsonArray((JsonNode?)new JsonObject
+            ["inbounds"] = new JsonArray(new JsonObject
             {
                 ["type"] = "tun", ["tag"] = "tun-in", ["interface_name"] = "laneopen",
-                ["address"] = new JsonArray((JsonNode?)"172.18.0.1/30"), ["mtu"] = 1400, ["dns_mode"] = "disabled",
-                ["auto_route"] = true, ["strict_route"] = false, ["route_address"] = new JsonArray((JsonNode?)"198.18.0.0/15"),
+                ["address"] = new JsonArray("172.18.0.1/30"), ["mtu"] = 1400, ["dns_mode"] = "disabled",
+                ["auto_route"] = true, ["strict_route"] = false, ["route_address"] = new JsonArray("198.18.0.0/15"),
             }),
             ["outbounds"] = new JsonArray(
                 new JsonObject
@@ -61,9 +61,9 @@ public static class ConfigBuilder
             ["route"] = new JsonObject
             {
                 ["auto_detect_interface"] = true, ["default_domain_resolver"] = "local",
-                ["rules"] = new JsonArray((JsonNode?)new JsonObject
+                ["rules"] = new JsonArray(new JsonObject
                     {
-                        ["ip_cidr"] = new JsonArray((JsonNode?)"172.18.0.2/32"),
+                        ["ip_cidr"] = new JsonArray("172.18.0.2/32"),
                         ["port"] = 53, ["action"] = "hijack-dns",
                     }, new JsonObject { ["action"] = "sniff" }),
                 ["final"] = "tunnel",
