@@ -9,8 +9,8 @@ public sealed record Service(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("symbol")] string Symbol,
-    [property: JsonPropertyName("domains")] IReadOnlyList<string> Domains
-    , [property: JsonPropertyName("probe")] string? Probe = null)
+    [property: JsonPropertyName("domains")] IReadOnlyList<string> Domains,
+    [property: JsonPropertyName("probe")] string? Probe = null)
 {
     /// <summary>Compares the domain lists by content, so an identical refetched feed counts as unchanged.</summary>
     public bool Equals(Service? other) =>
