@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
-using System.Text.Json;
 using LaneOpen.Core;
 
 namespace LaneOpen.App;

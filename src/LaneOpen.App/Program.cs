@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using LaneOpen.Core;
 
 namespace LaneOpen.App;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using LaneOpen.Core;
@@ -174,7 +173,7 @@ internal sealed class TrayContext : ApplicationContext
 
     /// <summary>Opens a page of the account website in the default browser.</summary>
     static void OpenWebsite(string page)
-        => System.Diagnostics.Process.Start(new ProcessStartInfo(
+        => Process.Start(new ProcessStartInfo(
             new Uri(Shared.ApiBase, $"{Strings.LanguageCode}/{page}").ToString()) { UseShellExecute = true });
 
     async Task ToggleAsync()
